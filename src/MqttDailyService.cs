@@ -1,0 +1,54 @@
+using MongoDB.Driver;
+using PharmaCommon.Models.MongoDb;
+
+namespace PharmaMqtt.Services
+{
+    /// <summary>
+    /// Keeps one document per device parameter and calendar day, with running count, sum, mean,
+    /// extremes and population variance.
+    /// </summary>
+    public class MqttDailyService
+    {
+        readonly IMongoCollection<Daily> _sqlQueryCollection;
+
+        public MqttDailyService(IMongoDatabase database)
+        {
+            _sqlQueryCollection = database.GetCollection<Daily>("Daily");
+        }
+
+        public async Task Calculate(MqttReceive MqttReceive)
+        {
+            // Reading .Value throws InvalidOperationException when the reading has no DateTime, so
+            // no record is created or changed.
+            var ExistingDaily = _sqlQueryCollection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.Day == MqttReceive.DateTime.Value.Day && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
+
+            double gp = Convert.ToDouble(MqttReceive.Value);
+
+            if (ExistingDaily == null)
+            {
+                Daily daily = new Daily { DeviceParameterId = MqttReceive.DeviceParameterId, DateTime = MqttReceive.DateTime, Year = MqttReceive.DateTime.Value.Year, Month = MqttReceive.DateTime.Value.Month, Day = MqttReceive.DateTime.Value.Day, Count = 1, Sum = gp, Avg = gp, Min = gp, Max = gp, Variance = 0, StandardDeviation = 0};
+                _sqlQueryCollection.InsertOne(daily);
+            }
+            else
+            {
+                var Count = ExistingDaily.Count + 1;
+                var Sum = ExistingDaily.Sum + gp;
+                var Avg = Sum / Count;
+                // Turns the stored population variance back into a sum of squared deviations. For
+                // example, readings 1 and 3 give 1 * 2 = 2.
+                var Variance = ExistingDaily.Variance * ExistingDaily.Count;
+                // This uses the old mean on one side and the new mean on the other. With 1 and 3
+                // stored (mean 2) and 5 arriving (mean 3): 2 + (5-2)*(5-3) = 8.
+                var Variance2 = Variance + (gp - ExistingDaily.Avg) * (gp - Avg);
+                // Divides by Count, not Count-1, so the stored value is the population variance: 8
+                // / 3 ≈ 2.667.
+                var VarianceFinal = Variance2 / Count;
+                var s = (double)Math.Sqrt(Convert.ToDouble(VarianceFinal));
+
+                var update = Builders<Daily>.Update.Set(x => x.Count, Count).Set(x => x.Sum, Sum).Set(x => x.Avg, Avg).Set(x => x.Min, gp < ExistingDaily.Min ? gp: ExistingDaily.Min).Set(x => x.Max, gp > ExistingDaily.Max ? gp : ExistingDaily.Max).Set(x => x.Variance, VarianceFinal).Set(x => x.StandardDeviation, s);
+
+                _sqlQueryCollection.UpdateOne(x => x.Id == ExistingDaily.Id, update);
+            }
+        }
+    }
+}

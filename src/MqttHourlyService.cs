@@ -1,0 +1,55 @@
+using MongoDB.Driver;
+using PharmaCommon.Models.MongoDb;
+
+namespace PharmaMqtt.Services
+{
+    /// <summary>
+    /// Same running statistics as the daily service, keyed additionally by hour, so each hour of
+    /// each day has its own record.
+    /// </summary>
+    public class MqttHourlyService
+    {
+        readonly IMongoCollection<Hourly> _sqlQueryCollection;
+
+        public MqttHourlyService(IMongoDatabase database)
+        {
+            _sqlQueryCollection = database.GetCollection<Hourly>("Hourly");
+        }
+
+        public async Task Calculate(MqttReceive MqttReceive)
+        {
+            // Hour comes from the reading's DateTime as stored, so hour buckets follow whatever
+            // time zone that value carries.
+            var ExistingHourly = _sqlQueryCollection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.Day == MqttReceive.DateTime.Value.Day && x.Hour == MqttReceive.DateTime.Value.Hour && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
+
+            double gp = Convert.ToDouble(MqttReceive.Value);
+
+            if (ExistingHourly == null)
+            {
+                // The first reading of an hour sets the mean, minimum and maximum to its value.
+                // Variance and standard deviation start at 0 because one sample has no spread.
+                Hourly hourly = new Hourly { DeviceParameterId = MqttReceive.DeviceParameterId, DateTime = MqttReceive.DateTime, Year = MqttReceive.DateTime.Value.Year, Month = MqttReceive.DateTime.Value.Month, Day = MqttReceive.DateTime.Value.Day, Hour = MqttReceive.DateTime.Value.Hour, Count = 1, Sum = gp, Avg = gp, Min = gp, Max = gp, Variance = 0, StandardDeviation = 0 };
+                _sqlQueryCollection.InsertOne(hourly);
+            }
+            else
+            {
+                var Count = ExistingHourly.Count + 1;
+                var Sum = ExistingHourly.Sum + gp;
+                var Avg = Sum / Count;
+                // The update needs the previous Count and Avg before they are overwritten. The
+                // order of these steps keeps the incremental variance exact without storing every
+                // reading.
+                var Variance = ExistingHourly.Variance * ExistingHourly.Count;
+                var Variance2 = Variance + (gp - ExistingHourly.Avg) * (gp - Avg);
+                // The result is the population variance (divide by n). Readings 1, 3 and 5 give
+                // 8/3, and the standard deviation is its square root, about 1.633.
+                var VarianceFinal = Variance2 / Count;
+                var s = (double)Math.Sqrt(Convert.ToDouble(VarianceFinal));
+
+                var update = Builders<Hourly>.Update.Set(x => x.Count, Count).Set(x => x.Sum, Sum).Set(x => x.Avg, Avg).Set(x => x.Min, gp < ExistingHourly.Min ? gp : ExistingHourly.Min).Set(x => x.Max, gp > ExistingHourly.Max ? gp : ExistingHourly.Max).Set(x => x.Variance, VarianceFinal).Set(x => x.StandardDeviation, s);
+
+                _sqlQueryCollection.UpdateOne(x => x.Id == ExistingHourly.Id, update);
+            }
+        }
+    }
+}
