@@ -186,6 +186,7 @@ namespace PharmaMqtt.Services
                                         DeviceParameterId = receiveData!.DeviceParameterId,
                                         Value = receiveData!.Value,
                                         UniqueId = receiveData!.UniqueId,
+                                        IsSystem = receiveData!.IsSystem,
                                     };
                                     var existingMqttReceive = await sqlQueryCollection.Find(x => x.DateTime == mqttReceive.DateTime && x.DeviceParameterId == mqttReceive.DeviceParameterId).FirstOrDefaultAsync();
                                     if (existingMqttReceive == null)
@@ -207,10 +208,10 @@ namespace PharmaMqtt.Services
                                             );
                                         if (mqttReceive.IsSystem == true)
                                         {
-                                            var existingMqtt = sqlQueryCollectionPublish.Find(x => x.Id == mqttReceive.Id).FirstOrDefault();
+                                            var existingMqtt = sqlQueryCollectionPublish.Find(x => x.UniqueId == mqttReceive.UniqueId).FirstOrDefault();
                                             var update = Builders<MqttPublish>.Update
                                                 .Set(x => x.Response, 200);
-                                            sqlQueryCollectionPublish.UpdateOne(x => x.Id == mqttReceive.Id, update);
+                                            sqlQueryCollectionPublish.UpdateOne(x => x.UniqueId == mqttReceive.UniqueId, update);
                                         }
 
                                         MqttPublish mqttPublish = new MqttPublish
