@@ -12,6 +12,8 @@ if [ ! -d mongo/node_modules ]; then
     (cd mongo && npm ci --ignore-scripts)
 fi
 listening 1883 || mosquitto -d
-listening 27017 || (cd mongo && nohup node server.mjs > /tmp/pharma-mongo.log 2>&1 &)
+if ! listening 27017; then
+    nohup node mongo/server.mjs > /tmp/pharma-mongo.log 2>&1 < /dev/null &
+fi
 for i in $(seq 50); do listening 1883 && listening 27017 && exit 0; sleep 0.2; done
 echo "mosquitto or the Mongo stand-in did not start" >&2; exit 1
