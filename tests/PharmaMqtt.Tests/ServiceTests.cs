@@ -109,10 +109,10 @@ namespace PharmaMqtt.Tests
             {
                 Assert.Equal(200, Send(_run, Reading(id, 10, minute, value)));
             }
+            var expected = new Dictionary<string, double> { ["Count"] = 3, ["Sum"] = 9, ["Avg"] = 3, ["Min"] = 1, ["Max"] = 5, ["Variance"] = 8.0 / 3, ["StandardDeviation"] = Math.Sqrt(8.0 / 3) };
             foreach (var collection in new[] { "Hourly", "Daily", "Monthly", "Yearly" })
             {
                 var statistics = Assert.Single(All(collection));
-                var expected = new Dictionary<string, double> { ["Count"] = 3, ["Sum"] = 9, ["Avg"] = 3, ["Min"] = 1, ["Max"] = 5, ["Variance"] = 8.0 / 3, ["StandardDeviation"] = Math.Sqrt(8.0 / 3) };
                 foreach (var (name, value) in expected)
                 {
                     Assert.Equal(value, statistics[name].ToDouble(), 9);
