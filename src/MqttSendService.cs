@@ -78,7 +78,8 @@ namespace PharmaMqtt.Services
                         MqttPublish ExistingMqtt = _sqlQueryCollection.Find(x => x.Id == MqttPublish.Id).FirstOrDefault();
                         var update = Builders<MqttPublish>.Update
                                .Set(x => x.Response, 100);
-                        _sqlQueryCollection.UpdateOne(x => x.Id == MqttPublish.Id, update);
+                        _sqlQueryCollection.UpdateOne(x => x.Id == MqttPublish.Id && x.Response == null, update);
+                        mqttClient.Disconnect();
                     }
                 }
                 catch (Exception)

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
@@ -157,7 +158,11 @@ namespace PharmaMqtt.Tests
             await _host.StartAsync();
             _client.Subscribe(new[] { _run }, new[] { MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE });
 
+            int Open() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == 1883 && c.State == TcpState.Established);
+            var open = Open();
+
             await _host.Services.GetRequiredService<MqttSendService>().Publish(id, "4.5", 1797156000000);
+            Assert.Equal(open, Open());
 
             var published = Until(() => _database.GetCollection<MqttPublish>("MqttPublish").Find(x => x.Response == 200).FirstOrDefault());
             Assert.True(published.IsSystem);
