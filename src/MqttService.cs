@@ -17,6 +17,7 @@ namespace PharmaMqtt.Services
         private List<MqttClient>? _mqttClients = new List<MqttClient>();
         private List<Broker> BrokerList = new List<Broker>();
         private List<string> TopicList = new List<string>();
+        private readonly SemaphoreSlim _messageLock = new SemaphoreSlim(1, 1);
 
         public MqttService(IServiceScopeFactory scopeFactory)
         {
@@ -155,6 +156,7 @@ namespace PharmaMqtt.Services
         {
             Task.Run(async () =>
             {
+                await _messageLock.WaitAsync();
                 try
                 {
                     var client = sender as MqttClient;
@@ -273,6 +275,10 @@ namespace PharmaMqtt.Services
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error in MQTT Message Handling: " + ex.Message);
+                }
+                finally
+                {
+                    _messageLock.Release();
                 }
             });
         }

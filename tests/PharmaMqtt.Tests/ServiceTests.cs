@@ -123,6 +123,11 @@ namespace PharmaMqtt.Tests
             Assert.Equal(200, Send(_run, Reading(id, 11, 0, "7")));
             Assert.Equal(new[] { 10, 11 }, All("Hourly").Select(x => x["Hour"].ToInt32()).Order());
             Assert.Equal(4, Assert.Single(All("Daily"))["Count"]);
+
+            // Readings that arrive together are all counted.
+            var together = await Task.WhenAll(Enumerable.Range(0, 5).Select(minute => Task.Run(() => Send(_run, Reading(id, 12, minute, "2")))));
+            Assert.All(together, response => Assert.Equal(200, response));
+            Assert.Equal(9, Assert.Single(All("Daily"))["Count"]);
         }
 
         [Fact]
