@@ -37,11 +37,12 @@ namespace PharmaMqtt.Services
                         try
                         {
                             TopicList = new List<string>();
+                            List<string> brokerTopicList = TopicList;
                             MqttClient mqttClient = new MqttClient(broker.Address!);
                             mqttClient.MqttMsgPublishReceived += MqttMsgPublishReceived;
                             mqttClient.ConnectionClosed += (sender, e) =>
                             {
-                                Reconnect(mqttClient);
+                                Reconnect(mqttClient, brokerTopicList);
                             };
                             while (!mqttClient.IsConnected)
                             {
@@ -56,9 +57,13 @@ namespace PharmaMqtt.Services
                                     break;
                                 }
                             }
-                            TopicList = context.DeviceParameters.Where(x => x.Devices.BrokerId == broker.Id && x.SubscribeTopicName != null).Select(x => x.SubscribeTopicName!).ToList();
-                            Subscribe(mqttClient);
+                            brokerTopicList = TopicList = context.DeviceParameters.Where(x => x.Devices.BrokerId == broker.Id && x.SubscribeTopicName != null).Select(x => x.SubscribeTopicName!).ToList();
+                            Subscribe(mqttClient, TopicList);
                             _mqttClients!.Add(mqttClient!);
+                            if (!mqttClient.IsConnected)
+                            {
+                                _ = Task.Run(() => Reconnect(mqttClient, brokerTopicList));
+                            }
                         }
                         catch (Exception)
                         {
@@ -73,30 +78,31 @@ namespace PharmaMqtt.Services
                 return false;
             }
         }
-        public void Subscribe(MqttClient mqttClient)
+        public void Subscribe(MqttClient mqttClient, List<string> topicList)
         {
             try
             {
-                foreach (var Topic in TopicList)
+                foreach (var Topic in topicList)
                 {
                     mqttClient.Subscribe(new string[] { Topic }, new byte[] { MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE });
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine("Error in MQTT Subscribe: " + ex.Message);
             }
         }
-        private void Reconnect(MqttClient mqttClient)
+        private void Reconnect(MqttClient mqttClient, List<string> topicList)
         {
             try
             {
-                while (!mqttClient.IsConnected)
+                while (!mqttClient.IsConnected && _mqttClients!.Contains(mqttClient))
                 {
                     try
                     {
                         string ClientId = Guid.NewGuid().ToString();
                         mqttClient.Connect(ClientId);
-                        Subscribe(mqttClient);
+                        Subscribe(mqttClient, topicList);
                     }
                     catch (Exception)
                     {

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
@@ -47,11 +48,11 @@ namespace PharmaMqtt.Tests
             _client.Disconnect();
         }
 
-        long AddParameter(string topic, double? minValue = null, double? maxValue = null)
+        long AddParameter(string topic, double? minValue = null, double? maxValue = null, bool newBroker = false)
         {
             using var scope = _host.Services.CreateScope();
             var context = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            var parameter = new DeviceParameter { SubscribeTopicName = topic, PublishTopicName = topic, MinValue = minValue, MaxValue = maxValue, Devices = new Device { Brokers = context.Brokers.FirstOrDefault() ?? new Broker { Address = MqttHost } } };
+            var parameter = new DeviceParameter { SubscribeTopicName = topic, PublishTopicName = topic, MinValue = minValue, MaxValue = maxValue, Devices = new Device { Brokers = (newBroker ? null : context.Brokers.FirstOrDefault()) ?? new Broker { Address = MqttHost } } };
             context.DeviceParameters.Add(parameter);
             context.SaveChanges();
             return parameter.Id;
@@ -61,9 +62,9 @@ namespace PharmaMqtt.Tests
             new MqttReceive { DateTime = new DateTime(2026, 12, 13, hour, minute, 0), DeviceParameterId = id, Value = value, UniqueId = Guid.NewGuid().ToString() };
 
         // Publishes one reading and waits for its answer on Response, which is retained, so it is matched.
-        int? Send(string topic, MqttReceive reading)
+        int? Send(string topic, MqttReceive reading, bool retain = false)
         {
-            _client.Publish(topic, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(reading)), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, false);
+            _client.Publish(topic, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(reading)), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, retain);
             return Until(() => _messages.Where(m => m.Topic == "Response").Select(m => JsonSerializer.Deserialize<MqttPublish>(m.Message)!)
                 .FirstOrDefault(r => r.UniqueId == reading.UniqueId && r.DateTime == reading.DateTime)).Response;
         }
@@ -183,6 +184,21 @@ namespace PharmaMqtt.Tests
 
             _host.Services.GetRequiredService<MqttService>().Restart();
             Assert.Equal(200, Send(_run + "/added", Reading(id, 10, 0, "1")));
+        }
+
+        [Fact]
+        public async Task Dropped_client_subscribes_again_to_its_own_broker_topics()
+        {
+            var id = AddParameter(_run);
+            AddParameter(_run + "/second", newBroker: true);
+            await _host.StartAsync();
+            var clients = (List<MqttClient>)typeof(MqttService).GetField("_mqttClients", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_host.Services.GetRequiredService<MqttService>())!;
+
+            // A client with the same id makes the broker drop the first broker's client.
+            var taker = new MqttClient(MqttHost);
+            taker.Connect(clients[0].ClientId);
+            taker.Disconnect();
+            Assert.Equal(200, Send(_run, Reading(id, 10, 0, "1"), retain: true));
         }
     }
 }
