@@ -22,31 +22,31 @@ namespace PharmaMqtt.Services
             // time zone that value carries.
             var ExistingHourly = _sqlQueryCollection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.Day == MqttReceive.DateTime.Value.Day && x.Hour == MqttReceive.DateTime.Value.Hour && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
 
-            double gp = Convert.ToDouble(MqttReceive.Value);
+            double doubleValueOrZero = Convert.ToDouble(MqttReceive.Value);
 
             if (ExistingHourly == null)
             {
                 // The first reading of an hour sets the mean, minimum and maximum to its value.
                 // Variance and standard deviation start at 0 because one sample has no spread.
-                Hourly hourly = new Hourly { DeviceParameterId = MqttReceive.DeviceParameterId, DateTime = MqttReceive.DateTime, Year = MqttReceive.DateTime.Value.Year, Month = MqttReceive.DateTime.Value.Month, Day = MqttReceive.DateTime.Value.Day, Hour = MqttReceive.DateTime.Value.Hour, Count = 1, Sum = gp, Avg = gp, Min = gp, Max = gp, Variance = 0, StandardDeviation = 0 };
+                Hourly hourly = new Hourly { DeviceParameterId = MqttReceive.DeviceParameterId, DateTime = MqttReceive.DateTime, Year = MqttReceive.DateTime.Value.Year, Month = MqttReceive.DateTime.Value.Month, Day = MqttReceive.DateTime.Value.Day, Hour = MqttReceive.DateTime.Value.Hour, Count = 1, Sum = doubleValueOrZero, Avg = doubleValueOrZero, Min = doubleValueOrZero, Max = doubleValueOrZero, Variance = 0, StandardDeviation = 0 };
                 _sqlQueryCollection.InsertOne(hourly);
             }
             else
             {
                 var Count = ExistingHourly.Count + 1;
-                var Sum = ExistingHourly.Sum + gp;
+                var Sum = ExistingHourly.Sum + doubleValueOrZero;
                 var Avg = Sum / Count;
                 // The update needs the previous Count and Avg before they are overwritten. The
                 // order of these steps keeps the incremental variance exact without storing every
                 // reading.
-                var Variance = ExistingHourly.Variance * ExistingHourly.Count;
-                var Variance2 = Variance + (gp - ExistingHourly.Avg) * (gp - Avg);
+                var SumOfSquares = ExistingHourly.Variance * ExistingHourly.Count;
+                var NewSumOfSquares = SumOfSquares + (doubleValueOrZero - ExistingHourly.Avg) * (doubleValueOrZero - Avg);
                 // The result is the population variance (divide by n). Readings 1, 3 and 5 give
                 // 8/3, and the standard deviation is its square root, about 1.633.
-                var VarianceFinal = Variance2 / Count;
-                var s = (double)Math.Sqrt(Convert.ToDouble(VarianceFinal));
+                var VarianceFinal = NewSumOfSquares / Count;
+                var StandardDeviation = Math.Sqrt(Convert.ToDouble(VarianceFinal));
 
-                var update = Builders<Hourly>.Update.Set(x => x.Count, Count).Set(x => x.Sum, Sum).Set(x => x.Avg, Avg).Set(x => x.Min, gp < ExistingHourly.Min ? gp : ExistingHourly.Min).Set(x => x.Max, gp > ExistingHourly.Max ? gp : ExistingHourly.Max).Set(x => x.Variance, VarianceFinal).Set(x => x.StandardDeviation, s);
+                var update = Builders<Hourly>.Update.Set(x => x.Count, Count).Set(x => x.Sum, Sum).Set(x => x.Avg, Avg).Set(x => x.Min, doubleValueOrZero < ExistingHourly.Min ? doubleValueOrZero : ExistingHourly.Min).Set(x => x.Max, doubleValueOrZero > ExistingHourly.Max ? doubleValueOrZero : ExistingHourly.Max).Set(x => x.Variance, VarianceFinal).Set(x => x.StandardDeviation, StandardDeviation);
 
                 _sqlQueryCollection.UpdateOne(x => x.Id == ExistingHourly.Id, update);
             }

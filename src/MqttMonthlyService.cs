@@ -20,30 +20,30 @@ namespace PharmaMqtt.Services
         {
             var ExistingMonthly = _sqlQueryCollection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
 
-            double gp = Convert.ToDouble(MqttReceive.Value);
+            double doubleValueOrZero = Convert.ToDouble(MqttReceive.Value);
 
             if (ExistingMonthly == null)
             {
                 // DateTime keeps the timestamp of the first reading of the month. Later updates
                 // never change it.
-                Monthly monthly = new Monthly { DeviceParameterId = MqttReceive.DeviceParameterId, DateTime = MqttReceive.DateTime, Year = MqttReceive.DateTime.Value.Year, Month = MqttReceive.DateTime.Value.Month, Count = 1, Sum = gp, Avg = gp, Min = gp, Max = gp, Variance = 0, StandardDeviation = 0 };
+                Monthly monthly = new Monthly { DeviceParameterId = MqttReceive.DeviceParameterId, DateTime = MqttReceive.DateTime, Year = MqttReceive.DateTime.Value.Year, Month = MqttReceive.DateTime.Value.Month, Count = 1, Sum = doubleValueOrZero, Avg = doubleValueOrZero, Min = doubleValueOrZero, Max = doubleValueOrZero, Variance = 0, StandardDeviation = 0 };
                 _sqlQueryCollection.InsertOne(monthly);
             }
             else
             {
                 var Count = ExistingMonthly.Count + 1;
-                var Sum = ExistingMonthly.Sum + gp;
+                var Sum = ExistingMonthly.Sum + doubleValueOrZero;
                 var Avg = Sum / Count;
                 // Multiplying by the old Count recovers the sum of squared deviations. When Count
                 // is 1, the variance is 0 and this product is 0.
-                var Variance = ExistingMonthly.Variance * ExistingMonthly.Count;
+                var SumOfSquares = ExistingMonthly.Variance * ExistingMonthly.Count;
                 // The new reading's deviation from the old mean times its deviation from the new
                 // mean adds its share exactly. For example, 2 + 3*2 = 8.
-                var Variance2 = Variance + (gp - ExistingMonthly.Avg) * (gp - Avg);
-                var VarianceFinal = Variance2 / Count;
-                var s = (double)Math.Sqrt(Convert.ToDouble(VarianceFinal));
+                var NewSumOfSquares = SumOfSquares + (doubleValueOrZero - ExistingMonthly.Avg) * (doubleValueOrZero - Avg);
+                var VarianceFinal = NewSumOfSquares / Count;
+                var StandardDeviation = Math.Sqrt(Convert.ToDouble(VarianceFinal));
 
-                var update = Builders<Monthly>.Update.Set(x => x.Count, Count).Set(x => x.Sum, Sum).Set(x => x.Avg, Avg).Set(x => x.Min, gp < ExistingMonthly.Min ? gp : ExistingMonthly.Min).Set(x => x.Max, gp > ExistingMonthly.Max ? gp : ExistingMonthly.Max).Set(x => x.Variance, VarianceFinal).Set(x => x.StandardDeviation, s);
+                var update = Builders<Monthly>.Update.Set(x => x.Count, Count).Set(x => x.Sum, Sum).Set(x => x.Avg, Avg).Set(x => x.Min, doubleValueOrZero < ExistingMonthly.Min ? doubleValueOrZero : ExistingMonthly.Min).Set(x => x.Max, doubleValueOrZero > ExistingMonthly.Max ? doubleValueOrZero : ExistingMonthly.Max).Set(x => x.Variance, VarianceFinal).Set(x => x.StandardDeviation, StandardDeviation);
 
                 _sqlQueryCollection.UpdateOne(x => x.Id == ExistingMonthly.Id, update);
             }

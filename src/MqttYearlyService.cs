@@ -38,8 +38,8 @@ namespace PharmaMqtt.Services
             {
                 long? NewCount = ExistingYearly.Count + 1;
                 double? NewSum = ExistingYearly.Sum + doubleValueOrZero;
-                double? NewAvg = NewSum / (double?)NewCount;
-                double? NewVariance = (ExistingYearly.Variance * (double?)(ExistingYearly.Count) + (doubleValueOrZero - ExistingYearly.Avg) * (doubleValueOrZero - NewAvg)) / NewCount;
+                double? NewAvg = NewSum / NewCount;
+                double? NewVariance = (ExistingYearly.Variance * ExistingYearly.Count + (doubleValueOrZero - ExistingYearly.Avg) * (doubleValueOrZero - NewAvg)) / NewCount;
                 double StandardDeviation = Math.Sqrt(Convert.ToDouble(NewVariance));
 
                 var update = Builders<Yearly>.Update
