@@ -75,7 +75,6 @@ namespace PharmaMqtt.Services
 
                         mqttClient.Publish(PublishTopic, data, MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, true);
 
-                        MqttPublish ExistingMqtt = _sqlQueryCollection.Find(x => x.Id == MqttPublish.Id).FirstOrDefault();
                         var update = Builders<MqttPublish>.Update
                                .Set(x => x.Response, 100);
                         _sqlQueryCollection.UpdateOne(x => x.Id == MqttPublish.Id && x.Response == null, update);

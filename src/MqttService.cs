@@ -168,9 +168,6 @@ namespace PharmaMqtt.Services
                     var client = sender as MqttClient;
                     if (client != null)
                     {
-                        string clientId = client.ClientId;
-                        var _mqttClient = _mqttClients!.FirstOrDefault(x => x.ClientId == clientId);
-                        string topic = e.Topic;
                         string message = Encoding.UTF8.GetString(e.Message);
                         MqttReceive? receiveData = JsonSerializer.Deserialize<MqttReceive>(message);
                         if (receiveData == null)
@@ -216,7 +213,6 @@ namespace PharmaMqtt.Services
                                             );
                                         if (mqttReceive.IsSystem == true)
                                         {
-                                            var existingMqtt = sqlQueryCollectionPublish.Find(x => x.UniqueId == mqttReceive.UniqueId).FirstOrDefault();
                                             var update = Builders<MqttPublish>.Update
                                                 .Set(x => x.Response, 200);
                                             sqlQueryCollectionPublish.UpdateOne(x => x.UniqueId == mqttReceive.UniqueId, update);
