@@ -6,11 +6,11 @@ namespace PharmaMqtt.Services
 {
     public class MqttAlertService
     {
-        private readonly IMongoCollection<Alert> _sqlQueryCollection;
+        private readonly IMongoCollection<Alert> _collection;
         private readonly ApplicationDbContext _dbContext;
         public MqttAlertService(IMongoDatabase database, ApplicationDbContext dbContext)
         {
-            _sqlQueryCollection = database.GetCollection<Alert>("Alert");
+            _collection = database.GetCollection<Alert>("Alert");
             _dbContext = dbContext;
         }
         public async Task Calculate(MqttReceive MqttReceive)
@@ -27,7 +27,7 @@ namespace PharmaMqtt.Services
                     DateTime = MqttReceive.DateTime,
                     Value = MqttReceive.Value,
                 };
-                _sqlQueryCollection.InsertOne(NewAlert);
+                _collection.InsertOne(NewAlert);
             }
         }
     }

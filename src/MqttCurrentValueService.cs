@@ -5,14 +5,14 @@ namespace PharmaMqtt.Services
 {
     public class MqttCurrentValueService
     {
-        private readonly IMongoCollection<CurrentValue> _sqlQueryCollection;
+        private readonly IMongoCollection<CurrentValue> _collection;
         public MqttCurrentValueService(IMongoDatabase database)
         {
-            _sqlQueryCollection = database.GetCollection<CurrentValue>("CurrentValue");
+            _collection = database.GetCollection<CurrentValue>("CurrentValue");
         }
         public async Task Calculate(MqttReceive MqttReceive)
         {
-            CurrentValue ExistingCurrentValue = _sqlQueryCollection.Find(x => x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
+            CurrentValue ExistingCurrentValue = _collection.Find(x => x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
 
             if (ExistingCurrentValue == null)
             {
@@ -22,7 +22,7 @@ namespace PharmaMqtt.Services
                     DateTime = MqttReceive.DateTime,
                     Value = MqttReceive.Value,
                 };
-                _sqlQueryCollection.InsertOne(NewCurrentValue);
+                _collection.InsertOne(NewCurrentValue);
             }
             else
             {
@@ -31,7 +31,7 @@ namespace PharmaMqtt.Services
                     .Set(x => x.Value, MqttReceive.Value);
 
                 // Only a newer reading replaces the stored one; an older one arriving later does not.
-                _sqlQueryCollection.UpdateOne(x => x.Id == ExistingCurrentValue.Id && x.DateTime < MqttReceive.DateTime, update);
+                _collection.UpdateOne(x => x.Id == ExistingCurrentValue.Id && x.DateTime < MqttReceive.DateTime, update);
             }
         }
     }

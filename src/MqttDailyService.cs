@@ -9,25 +9,25 @@ namespace PharmaMqtt.Services
     /// </summary>
     public class MqttDailyService
     {
-        readonly IMongoCollection<Daily> _sqlQueryCollection;
+        readonly IMongoCollection<Daily> _collection;
 
         public MqttDailyService(IMongoDatabase database)
         {
-            _sqlQueryCollection = database.GetCollection<Daily>("Daily");
+            _collection = database.GetCollection<Daily>("Daily");
         }
 
         public async Task Calculate(MqttReceive MqttReceive)
         {
             // Reading .Value throws InvalidOperationException when the reading has no DateTime, so
             // no record is created or changed.
-            var ExistingDaily = _sqlQueryCollection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.Day == MqttReceive.DateTime.Value.Day && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
+            var ExistingDaily = _collection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.Day == MqttReceive.DateTime.Value.Day && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
 
             double doubleValueOrZero = Convert.ToDouble(MqttReceive.Value);
 
             if (ExistingDaily == null)
             {
                 Daily daily = new Daily { DeviceParameterId = MqttReceive.DeviceParameterId, DateTime = MqttReceive.DateTime, Year = MqttReceive.DateTime.Value.Year, Month = MqttReceive.DateTime.Value.Month, Day = MqttReceive.DateTime.Value.Day, Count = 1, Sum = doubleValueOrZero, Avg = doubleValueOrZero, Min = doubleValueOrZero, Max = doubleValueOrZero, Variance = 0, StandardDeviation = 0};
-                _sqlQueryCollection.InsertOne(daily);
+                _collection.InsertOne(daily);
             }
             else
             {
@@ -47,7 +47,7 @@ namespace PharmaMqtt.Services
 
                 var update = Builders<Daily>.Update.Set(x => x.Count, Count).Set(x => x.Sum, Sum).Set(x => x.Avg, Avg).Set(x => x.Min, doubleValueOrZero < ExistingDaily.Min ? doubleValueOrZero: ExistingDaily.Min).Set(x => x.Max, doubleValueOrZero > ExistingDaily.Max ? doubleValueOrZero : ExistingDaily.Max).Set(x => x.Variance, VarianceFinal).Set(x => x.StandardDeviation, StandardDeviation);
 
-                _sqlQueryCollection.UpdateOne(x => x.Id == ExistingDaily.Id, update);
+                _collection.UpdateOne(x => x.Id == ExistingDaily.Id, update);
             }
         }
     }

@@ -9,18 +9,18 @@ namespace PharmaMqtt.Services
     /// </summary>
     public class MqttHourlyService
     {
-        readonly IMongoCollection<Hourly> _sqlQueryCollection;
+        readonly IMongoCollection<Hourly> _collection;
 
         public MqttHourlyService(IMongoDatabase database)
         {
-            _sqlQueryCollection = database.GetCollection<Hourly>("Hourly");
+            _collection = database.GetCollection<Hourly>("Hourly");
         }
 
         public async Task Calculate(MqttReceive MqttReceive)
         {
             // Hour comes from the reading's DateTime as stored, so hour buckets follow whatever
             // time zone that value carries.
-            var ExistingHourly = _sqlQueryCollection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.Day == MqttReceive.DateTime.Value.Day && x.Hour == MqttReceive.DateTime.Value.Hour && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
+            var ExistingHourly = _collection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.Day == MqttReceive.DateTime.Value.Day && x.Hour == MqttReceive.DateTime.Value.Hour && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
 
             double doubleValueOrZero = Convert.ToDouble(MqttReceive.Value);
 
@@ -29,7 +29,7 @@ namespace PharmaMqtt.Services
                 // The first reading of an hour sets the mean, minimum and maximum to its value.
                 // Variance and standard deviation start at 0 because one sample has no spread.
                 Hourly hourly = new Hourly { DeviceParameterId = MqttReceive.DeviceParameterId, DateTime = MqttReceive.DateTime, Year = MqttReceive.DateTime.Value.Year, Month = MqttReceive.DateTime.Value.Month, Day = MqttReceive.DateTime.Value.Day, Hour = MqttReceive.DateTime.Value.Hour, Count = 1, Sum = doubleValueOrZero, Avg = doubleValueOrZero, Min = doubleValueOrZero, Max = doubleValueOrZero, Variance = 0, StandardDeviation = 0 };
-                _sqlQueryCollection.InsertOne(hourly);
+                _collection.InsertOne(hourly);
             }
             else
             {
@@ -48,7 +48,7 @@ namespace PharmaMqtt.Services
 
                 var update = Builders<Hourly>.Update.Set(x => x.Count, Count).Set(x => x.Sum, Sum).Set(x => x.Avg, Avg).Set(x => x.Min, doubleValueOrZero < ExistingHourly.Min ? doubleValueOrZero : ExistingHourly.Min).Set(x => x.Max, doubleValueOrZero > ExistingHourly.Max ? doubleValueOrZero : ExistingHourly.Max).Set(x => x.Variance, VarianceFinal).Set(x => x.StandardDeviation, StandardDeviation);
 
-                _sqlQueryCollection.UpdateOne(x => x.Id == ExistingHourly.Id, update);
+                _collection.UpdateOne(x => x.Id == ExistingHourly.Id, update);
             }
         }
     }

@@ -9,16 +9,16 @@ namespace PharmaMqtt.Services
     /// </summary>
     public class MqttMonthlyService
     {
-        readonly IMongoCollection<Monthly> _sqlQueryCollection;
+        readonly IMongoCollection<Monthly> _collection;
 
         public MqttMonthlyService(IMongoDatabase database)
         {
-            _sqlQueryCollection = database.GetCollection<Monthly>("Monthly");
+            _collection = database.GetCollection<Monthly>("Monthly");
         }
 
         public async Task Calculate(MqttReceive MqttReceive)
         {
-            var ExistingMonthly = _sqlQueryCollection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
+            var ExistingMonthly = _collection.Find(x => x.Year == MqttReceive.DateTime.Value.Year && x.Month == MqttReceive.DateTime.Value.Month && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
 
             double doubleValueOrZero = Convert.ToDouble(MqttReceive.Value);
 
@@ -27,7 +27,7 @@ namespace PharmaMqtt.Services
                 // DateTime keeps the timestamp of the first reading of the month. Later updates
                 // never change it.
                 Monthly monthly = new Monthly { DeviceParameterId = MqttReceive.DeviceParameterId, DateTime = MqttReceive.DateTime, Year = MqttReceive.DateTime.Value.Year, Month = MqttReceive.DateTime.Value.Month, Count = 1, Sum = doubleValueOrZero, Avg = doubleValueOrZero, Min = doubleValueOrZero, Max = doubleValueOrZero, Variance = 0, StandardDeviation = 0 };
-                _sqlQueryCollection.InsertOne(monthly);
+                _collection.InsertOne(monthly);
             }
             else
             {
@@ -45,7 +45,7 @@ namespace PharmaMqtt.Services
 
                 var update = Builders<Monthly>.Update.Set(x => x.Count, Count).Set(x => x.Sum, Sum).Set(x => x.Avg, Avg).Set(x => x.Min, doubleValueOrZero < ExistingMonthly.Min ? doubleValueOrZero : ExistingMonthly.Min).Set(x => x.Max, doubleValueOrZero > ExistingMonthly.Max ? doubleValueOrZero : ExistingMonthly.Max).Set(x => x.Variance, VarianceFinal).Set(x => x.StandardDeviation, StandardDeviation);
 
-                _sqlQueryCollection.UpdateOne(x => x.Id == ExistingMonthly.Id, update);
+                _collection.UpdateOne(x => x.Id == ExistingMonthly.Id, update);
             }
         }
     }

@@ -17,10 +17,10 @@ namespace PharmaMqtt.Services
     public class MqttSendService
     {
         private readonly IServiceScopeFactory _scopeFactory;
-        private readonly IMongoCollection<MqttPublish> _sqlQueryCollection;
+        private readonly IMongoCollection<MqttPublish> _collection;
         public MqttSendService(IMongoDatabase database, IServiceScopeFactory scopeFactory)
         {
-            _sqlQueryCollection = database.GetCollection<MqttPublish>("MqttPublish");
+            _collection = database.GetCollection<MqttPublish>("MqttPublish");
             _scopeFactory = scopeFactory;
         }
         public async Task Publish(long? DeviceParameterId, string? Value, long? DateTime)
@@ -59,7 +59,7 @@ namespace PharmaMqtt.Services
                             Response = null,
                             IsSystem = true,
                         };
-                        _sqlQueryCollection.InsertOne(MqttPublish);
+                        _collection.InsertOne(MqttPublish);
 
                         MqttReceive mqttReceive = new MqttReceive
                         {
@@ -77,7 +77,7 @@ namespace PharmaMqtt.Services
 
                         var update = Builders<MqttPublish>.Update
                                .Set(x => x.Response, 100);
-                        _sqlQueryCollection.UpdateOne(x => x.Id == MqttPublish.Id && x.Response == null, update);
+                        _collection.UpdateOne(x => x.Id == MqttPublish.Id && x.Response == null, update);
                         mqttClient.Disconnect();
                     }
                 }

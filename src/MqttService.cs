@@ -177,8 +177,8 @@ namespace PharmaMqtt.Services
 
                         using (var scope = _scopeFactory.CreateScope())
                         {
-                            var sqlQueryCollection = scope.ServiceProvider.GetRequiredService<IMongoCollection<MqttReceive>>();
-                            var sqlQueryCollectionPublish = scope.ServiceProvider.GetRequiredService<IMongoCollection<MqttPublish>>();
+                            var receiveCollection = scope.ServiceProvider.GetRequiredService<IMongoCollection<MqttReceive>>();
+                            var publishCollection = scope.ServiceProvider.GetRequiredService<IMongoCollection<MqttPublish>>();
 
 
                             if (receiveData!.DateTime != null)
@@ -193,10 +193,10 @@ namespace PharmaMqtt.Services
                                         UniqueId = receiveData!.UniqueId,
                                         IsSystem = receiveData!.IsSystem,
                                     };
-                                    var existingMqttReceive = await sqlQueryCollection.Find(x => x.DateTime == mqttReceive.DateTime && x.DeviceParameterId == mqttReceive.DeviceParameterId).FirstOrDefaultAsync();
+                                    var existingMqttReceive = await receiveCollection.Find(x => x.DateTime == mqttReceive.DateTime && x.DeviceParameterId == mqttReceive.DeviceParameterId).FirstOrDefaultAsync();
                                     if (existingMqttReceive == null)
                                     {
-                                        await sqlQueryCollection.InsertOneAsync(mqttReceive);
+                                        await receiveCollection.InsertOneAsync(mqttReceive);
                                         var _mqttAlertService = scope.ServiceProvider.GetRequiredService<MqttAlertService>();
                                         var _mqttYearlyService = scope.ServiceProvider.GetRequiredService<MqttYearlyService>();
                                         var _mqttMonthlyService = scope.ServiceProvider.GetRequiredService<MqttMonthlyService>();
@@ -215,7 +215,7 @@ namespace PharmaMqtt.Services
                                         {
                                             var update = Builders<MqttPublish>.Update
                                                 .Set(x => x.Response, 200);
-                                            sqlQueryCollectionPublish.UpdateOne(x => x.UniqueId == mqttReceive.UniqueId, update);
+                                            publishCollection.UpdateOne(x => x.UniqueId == mqttReceive.UniqueId, update);
                                         }
 
                                         MqttPublish mqttPublish = new MqttPublish

@@ -7,14 +7,14 @@ namespace PharmaMqtt.Services
 {
     public class MqttYearlyService
     {
-        private readonly IMongoCollection<Yearly> _sqlQueryCollection;
+        private readonly IMongoCollection<Yearly> _collection;
         public MqttYearlyService(IMongoDatabase database)
         {
-            _sqlQueryCollection = database.GetCollection<Yearly>("Yearly");
+            _collection = database.GetCollection<Yearly>("Yearly");
         }
         public async Task Calculate(MqttReceive MqttReceive)
         {
-            Yearly ExistingYearly = _sqlQueryCollection.Find(x => x.Year == MqttReceive.DateTime!.Value.Year && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
+            Yearly ExistingYearly = _collection.Find(x => x.Year == MqttReceive.DateTime!.Value.Year && x.DeviceParameterId == MqttReceive.DeviceParameterId).FirstOrDefault();
             var doubleValueOrZero = Convert.ToDouble(MqttReceive.Value);
 
             if (ExistingYearly == null)
@@ -32,7 +32,7 @@ namespace PharmaMqtt.Services
                     Variance = 0,
                     StandardDeviation = 0,
                 };
-                _sqlQueryCollection.InsertOne(NewYearly);
+                _collection.InsertOne(NewYearly);
             }
             else
             {
@@ -52,7 +52,7 @@ namespace PharmaMqtt.Services
                     .Set(x => x.StandardDeviation, StandardDeviation)
                     ;
 
-                _sqlQueryCollection.UpdateOne(x => x.Id == ExistingYearly.Id, update);
+                _collection.UpdateOne(x => x.Id == ExistingYearly.Id, update);
 
             }
         }
